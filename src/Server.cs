@@ -159,6 +159,7 @@ public class Server : MonoBehaviour
 
 
                             Vector3 NewPosition = GetNextAvailablePosition();
+                            playerPositions[intialMessage.SteamId] = NewPosition;
 
                             BroadcastPlayerPosition(intialMessage.SteamId, NewPosition);
 
@@ -167,7 +168,7 @@ public class Server : MonoBehaviour
 
                     }
 
-                    byte[] response = Encoding.UTF8.GetBytes("Message received");
+                    byte[] response = Encoding.UTF8.GetBytes("Message received\n");
                     await stream.WriteAsync(response, 0, response.Length);
                 }
                 catch (Exception ex)
@@ -194,6 +195,7 @@ public class Server : MonoBehaviour
             if (intialMessage != null)
             {
                 SteamServer.EndSession(intialMessage.SteamId);
+                playerPositions.Remove(intialMessage.SteamId);
             }
             Debug.Log("Connection closed.");
         }
@@ -215,7 +217,7 @@ public class Server : MonoBehaviour
 
 
 
-            string jsonMessage = JsonConvert.SerializeObject(resp);
+            string jsonMessage = JsonConvert.SerializeObject(resp) + "\n";
             byte[] buffer = Encoding.UTF8.GetBytes(jsonMessage);
 
 
@@ -260,7 +262,7 @@ public class Server : MonoBehaviour
         {
             op = 2,
             SteamID = steamId.Value,
-            position = new { x = position.x, y = position.y, z = position.z },
+            Data = new { x = position.x, y = position.y, z = position.z },
             successful = true
         };
 

@@ -9,7 +9,7 @@ using System;
 public class Client : MonoBehaviour
 {
     public string serverIP = "127.0.0.1";
-    public int serverPort = 27015;
+    public int serverPort = 5555;
     private TcpClient socketConnection;
     private NetworkStream stream;
 
@@ -40,7 +40,7 @@ public class Client : MonoBehaviour
     {
         try
         {
-            socketConnection = new TcpClient("127.0.0.1", 5555);
+            socketConnection = new TcpClient(serverIP, serverPort);
             stream = socketConnection.GetStream();
             Debug.Log("Connected to server.");
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Collections.Concurrent;
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -39,6 +40,8 @@ public class Server : MonoBehaviour
 
     private Dictionary<SteamId, Vector3> playerPositions = new Dictionary<SteamId, Vector3>();
     private List<TcpClient> connectedClients = new List<TcpClient>();
+    private ConcurrentDictionary<SteamId, TcpClient> pendingClients = new ConcurrentDictionary<SteamId, TcpClient>();
+    private ConcurrentDictionary<TcpClient, SteamId> authenticatedClients = new ConcurrentDictionary<TcpClient, SteamId>();
 
     public Server()
     {
@@ -74,14 +77,14 @@ public class Server : MonoBehaviour
 
     private async Task AcceptClients()
     {
-        while (true)
+        while (socketListen.Server.IsBound)
         {
             try
             {
                 TcpClient client = await socketListen.AcceptTcpClientAsync();
                 Debug.Log("Client connected!");
 
-                connectedClients.Add(client);
+                lock (connectedClients) connectedClients.Add(client);
 
                 _ = Task.Run(() => HandleClient(client));
             }
@@ -109,6 +112,7 @@ public class Server : MonoBehaviour
             if (intialMessage.op == 1)
             {
                 Debug.Log("Client Connected And Request Auth");
+                pendingClients.TryAdd(intialMessage.SteamId, client);
                 SteamServer.BeginAuthSession(intialMessage.Data, intialMessage.SteamId);
 
             }
@@ -117,7 +121,7 @@ public class Server : MonoBehaviour
                 //client exited because never authenticated
                 stream.Close();
                 client.Close();
-                connectedClients.Remove(client);
+                lock (connectedClients) connectedClients.Remove(client);
                 SteamServer.EndSession(intialMessage.SteamId);
                 Debug.Log("Connection closed. Because inital message wasnt auth");
 
@@ -135,6 +139,7 @@ public class Server : MonoBehaviour
                     Debug.Log("Client disconnected gracefully.");
                     break; // Exit the loop listening to this client
                 }
+                if (!authenticatedClients.ContainsKey(client)) continue;
 
 
 
@@ -191,8 +196,8 @@ public class Server : MonoBehaviour
             // Close the client connection only when really done
             stream.Close();
             client.Close();
-            connectedClients.Remove(client);
-            if (intialMessage != null)
+            lock (connectedClients) connectedClients.Remove(client);
+            if (authenticatedClients.TryRemove(client, out _))
             {
                 SteamServer.EndSession(intialMessage.SteamId);
                 playerPositions.Remove(intialMessage.SteamId);
@@ -204,6 +209,7 @@ public class Server : MonoBehaviour
 
     void OnAuthResponse(SteamId clientSteamId, SteamId ownerSteamId, AuthResponse response)
     {
+        if (!pendingClients.TryRemove(clientSteamId, out TcpClient client)) return;
         if (response == AuthResponse.OK)
         {
             Debug.Log($"Authentication successful for SteamID: {clientSteamId}");
@@ -213,6 +219,7 @@ public class Server : MonoBehaviour
 
 
             Message resp = new Message { op = 2, successful = true };
+            authenticatedClients[client] = clientSteamId;
 
 
 
@@ -221,23 +228,22 @@ public class Server : MonoBehaviour
             byte[] buffer = Encoding.UTF8.GetBytes(jsonMessage);
 
 
-            foreach (var client in connectedClients)
+            try
             {
-                try
-                {
-                    NetworkStream stream = client.GetStream();
-                    stream.Write(buffer, 0, buffer.Length);
-                }
-                catch (Exception ex)
-                {
-                    Debug.LogError("Error sending player position: " + ex.Message);
-                }
+                NetworkStream stream = client.GetStream();
+                stream.Write(buffer, 0, buffer.Length);
+            }
+            catch (Exception ex)
+            {
+                authenticatedClients.TryRemove(client, out _);
+                Debug.LogError("Error sending player position: " + ex.Message);
             }
 
         }
         else
         {
             Debug.LogError($"Authentication failed for SteamID: {clientSteamId}. Response: {response}");
+            client.Close();
         }
     }
 
@@ -269,7 +275,7 @@ public class Server : MonoBehaviour
         string jsonMessage = JsonConvert.SerializeObject(message) + "\n"; // Append newline
         byte[] buffer = Encoding.UTF8.GetBytes(jsonMessage);
 
-        foreach (var client in connectedClients)
+        foreach (var client in authenticatedClients.Keys)
         {
             try
             {
@@ -294,6 +300,8 @@ public class Server : MonoBehaviour
     void OnDestroy()
     {
         SteamServer.Shutdown();
+        socketListen?.Stop();
+        lock (connectedClients) connectedClients.ForEach(client => client.Close());
     }
 
 

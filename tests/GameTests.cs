@@ -51,9 +51,9 @@ public class GameTests
         return false;
     }
 
-    static bool Logged(string text)
+    static bool Logged(string text, int times = 1)
     {
-        lock (console) return log.ToString().Contains(text);
+        lock (console) return log.ToString().Split(text).Length > times;
     }
 
     static GameObject Player(ulong steamId) => FrameLoop.Objects.FirstOrDefault(o => o.name == $"Player_{steamId}");
@@ -142,10 +142,18 @@ public class GameTests
             Assert.Equal(0, unsigned.Read(new byte[64]));
         }
 
-        ulong claimed = SteamClient.SteamId + 2;
+        // The forged socket asks for a chair before its answer, and another player is accepted in the same round of answers:
+        // it gets neither a reply nor that acceptance, only closed.
+        ulong other = SteamClient.SteamId + 3, claimed = SteamClient.SteamId + 2;
+        using NetworkStream signed = Connect(new Server.Message { op = 1, Data = BitConverter.GetBytes(other), SteamId = other });
+        Assert.True(SpinWait.SpinUntil(() => Logged("Request Auth"), 10000));
         using NetworkStream forged = Connect(new Server.Message { op = 1, Data = BitConverter.GetBytes(claimed + 1), SteamId = claimed });
+        Assert.True(SpinWait.SpinUntil(() => Logged("Request Auth", 2), 10000));
+        Send(forged, new Server.Message { op = 2, successful = true });
+        Thread.Sleep(100);
         Assert.True(Until(() => Logged($"Authentication failed for SteamID: {claimed}")));
-        Assert.False(forged.DataAvailable);
+        forged.ReadTimeout = 10000;
+        Assert.Equal(0, forged.Read(new byte[64]));
     }
 
     [Fact]
